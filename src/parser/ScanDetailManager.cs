@@ -5,9 +5,7 @@ using System.Collections;
 using dradaria.agent.framework;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
-using dradaria.agent.framework.DTO;
 using dradaria.agent.framework.exception;
-using dradaria.agent.module.snmp.common;
 namespace dradaria.agent.module.snmp.parser
 {
     public class ScanDetailManager
