@@ -116,7 +116,7 @@ namespace dradaria.agent.module.snmp.parser
                 for (int i = 0; i < recipeVarArr.Length; i++)
                 {
                     String recipeVariable = recipeVarArr[i];
-                    if (recipeVariable.StartsWith("$") || recipeVariable.StartsWith("_") || recipeVariable.StartsWith("^"))
+                    if (recipeVariable.StartsWith("$") || recipeVariable.StartsWith("_") || recipeVariable.StartsWith("^") || (recipeVariable.Length > 1 && recipeVariable.StartsWith("#")))
                     {
                         String varName = recipeVariable.Substring(1);
                         SnmpVariable var = groupManager.getSnmpVariable(varName);
