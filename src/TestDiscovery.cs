@@ -30,6 +30,7 @@ namespace dradaria.agent.module.snmp
                 testSerializer();
 
                 PersistenceTimerCallback();
+                new Thread(() => doWorkInSeparateThread(taskParmeter)).Start();
             }
             catch (Exception e)
             {

@@ -41,6 +41,7 @@ namespace dradaria.agent.framework
 	/// <summary>A task's parameters as the agent core hands them to a module on each scan.</summary>
 	public class DTORequest
 	{
+		private static readonly ILog Logger = LogManager.GetLogger(typeof(DTORequest));
 		private Hashtable taskParameters;
 		private bool firstScan = true;
 
@@ -76,6 +77,7 @@ namespace dradaria.agent.framework
 
 		public void scanCompleted()
 		{
+			Logger.InfoFormat("scanCompleted: the scan of task {0} completed", TaskID);
 		}
 	}
 
