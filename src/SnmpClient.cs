@@ -191,7 +191,7 @@ namespace dradaria.agent.module.snmp
 							snmpOIDValueBinding = pduResponse.Vbs[0];
 							String snmpOIDValue = convertValueToString(snmpOIDValueBinding, false);
 													
-							if(!targetValue.Equals(snmpOIDValue.Trim())) {
+							if(snmpOIDValue == null || !targetValue.Equals(snmpOIDValue.Trim())) {
 								if (Logger.IsDebugEnabled) { Logger.Debug("updateTargetIndex: Target Index is not Invalid - search Index"); }
 								targetIdx = this.lookupTargetValue(rootOid, targetValue);
 								if (Logger.IsDebugEnabled) { Logger.DebugFormat("updateTargetIndex:New Target Index is : {0}", targetIdx); }
@@ -310,7 +310,9 @@ namespace dradaria.agent.module.snmp
 						if (null != targetIndex) {
 							StringBuilder strBoidBuilder = new StringBuilder(snmpOID);
 							StringBuilder strBoidBuilderTargetIdx = new StringBuilder(snmpOID);
-							strBoidBuilder.Append(".").Append(targetIdxSplits[0]);
+							if(targetIdxSplits.Length > 1) {
+								strBoidBuilder.Append(".").Append(targetIdxSplits[0]);
+							}
 							String strOidWithTargetIdx = strBoidBuilder.ToString();
 							snmpOIDWithTargetIndex = new Oid(strOidWithTargetIdx);
 							strBoidBuilderTargetIdx.Append(".").Append(targetIndex); 						

@@ -81,13 +81,16 @@ public class SnmpClientTests : IClassFixture<SnmpClientTests.Agent>
 	}
 
 	[Fact]
-	public void GetBulk_ReadsATableEntryWhoseIndexHasSeveralParts()
+	public void GetBulk_ReadsATableEntryWhoseIndexHasOneOrSeveralParts()
 	{
 		SortedList variables = new SortedList { { "Var.0", new SnmpVariable("Group.1", "Var.0") } };
 		Client().getBulk(variables, new Hashtable { { "1.3.6.1.2.1.4.20.1.2", "Var.0" } }, "127.0.0.1");
 		SnmpVariable ifIndex = (SnmpVariable) variables["Var.0"];
 		Assert.Equal("1", ifIndex.getCurrentValue());
 		Assert.Equal("INT32", ifIndex.getType());
+
+		Client().getBulk(variables, new Hashtable { { IfDescr, "Var.0" } }, "1");
+		Assert.Equal("lo", ifIndex.getCurrentValue());
 	}
 
 	[Fact]
