@@ -227,11 +227,11 @@ namespace dradaria.agent.module.snmp
 				// Matching ignores case, so with value "Running" and pattern "run" the result is
 				// "1". If the pattern is invalid, Regex raises ArgumentException, and the pattern
 				// text is then searched for as a plain substring, ignoring case under the current
-				// culture.
+				// culture. A null value, one that no Mapping holds, gives "0".
 				try
 				{
 					// Original regex search
-					result = System.Text.RegularExpressions.Regex.IsMatch(retVal, regex, RegexOptions.IgnoreCase);
+					result = retVal != null && System.Text.RegularExpressions.Regex.IsMatch(retVal, regex, RegexOptions.IgnoreCase);
 				}
 				catch (System.ArgumentException)
 				{

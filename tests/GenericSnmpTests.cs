@@ -88,6 +88,16 @@ public class GenericSnmpTests
 	}
 
 	[Fact]
+	public void Execute_UpdatesGroupTwoBeforeGroupTenThatReadsIt()
+	{
+		using Snmpd snmpd = new Snmpd();
+		DTORequest request = new DTORequest(snmpd.Task("Group.2.TargetIndex=1", "Group.2.Var.0.OID=1.3.6.1.2.1.2.2.1.2", "Group.2.Var.0.VarName=ifName",
+			"Group.10.TargetValue=$ifName", "Group.10.Var.0.OID=1.3.6.1.2.1.2.2.1.2", "Group.10.Var.0.VarName=again",
+			"Scandetail.1.ScandetailName=Interface", "Scandetail.1.Recipe=$again", "Scandetail.1.Type=STRING"));
+		Assert.Equal("Interface=lo", Cooked(new GenericSnmp().Execute(request)));
+	}
+
+	[Fact]
 	public void Execute_ReportsConfigurationErrorsWithTheirCodes()
 	{
 		using Snmpd snmpd = new Snmpd(Counter + 1000, Uptime);

@@ -65,6 +65,8 @@ public class RecipeRulesTests
 		Assert.Equal("-5", Cook("-5", "NUMBER", "7"));
 		Assert.Equal("4", Cook("$a 2 /", "NUMBER", "7")); // 3.5 rounds to even
 		Assert.Equal("0", Cook("$a 0 /", "NUMBER", "7"));
+		// a variable whose name begins another's
+		Assert.Equal("10", Cook("$a $ab +", "NUMBER", "7", null, "Group.1.Var.1.OID=1.2.4", "Group.1.Var.1.VarName=ab", "Group.1.Var.1.Value=3"));
 		Assert.Equal("7 8 *", Cook("$a 8 *", "STRING", "7"));
 		Assert.Throws<InvalidParameterException>(() => Cook("$a x +", "NUMBER", "7"));
 		Assert.Throws<InvalidParameterException>(() => Cook("$a *", "NUMBER", "7"));
@@ -91,6 +93,8 @@ public class RecipeRulesTests
 		Assert.Equal("0", Cook("$a", "STRING", "Stopped", null, "Scandetail.1.Regex.1=^run"));
 		// an invalid pattern is searched for as plain text
 		Assert.Equal("1", Cook("$a", "STRING", "x(Y", null, "Scandetail.1.Regex.1=(y"));
+		// a value that no Mapping holds matches nothing
+		Assert.Equal("0", Cook("$a", "STRING", "7", null, "Scandetail.1.Map.1=1", "Scandetail.1.MapValue.1=low", "Scandetail.1.Regex.1=low"));
 	}
 
 	[Fact]

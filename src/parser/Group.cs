@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text;
+using System.Text.RegularExpressions;
 using dradaria.agent.framework;
 using dradaria.agent.framework.exception;
 using dradaria.agent.framework.util;
@@ -140,9 +141,9 @@ namespace dradaria.agent.module.snmp.parser
                 this.targetIndex = client.updateTargetIndex(this.rootOid, this.targetIndex, computedTargetValue);
                 if (this.targetIndex == null && this.snmpVarList.Count == 1)
                 {
-                    if (checkTargetValueIsNumeric(this.targetValue))
+                    if (checkTargetValueIsNumeric(computedTargetValue))
                     {
-                        this.targetIndex = this.targetValue; // we bet on this! :)
+                        this.targetIndex = computedTargetValue; // we bet on this! :)
                         
                         if(Logger.IsWarnEnabled) Logger.Warn("102 Could not infer target index, setting idx=value= " + this.targetIndex);
 
@@ -221,7 +222,7 @@ namespace dradaria.agent.module.snmp.parser
                 {
                     String varName = targetVarName.Substring(1);
                     String targetValue = groupManager.getValueOfTargetVariable(varName, groupOrder);
-                    computedTargetValue = computedTargetValue.Replace(targetVarName, targetValue);
+                    computedTargetValue = Regex.Replace(computedTargetValue, Regex.Escape(targetVarName) + "(?![a-zA-Z0-9])", m => targetValue);
                 }
             }
             return computedTargetValue;

@@ -1,5 +1,5 @@
 /*
- * Builds and owns the polled variable groups from Group.* task keys and updates them in group-key
+ * Builds and owns the polled variable groups from Group.* task keys and updates them in group-number
  * order. add is called once per key while parsing. The owning module then sets the SnmpConfig, and
  * each poll calls updateVariables. During that call each Group receives this manager, so it can
  * call getValueOfTargetVariable for variables of other groups. A name-to-group index sends lookups
@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections;
+using System.Linq;
 using System.Text;
 namespace dradaria.agent.module.snmp.parser
 {
@@ -145,11 +146,12 @@ namespace dradaria.agent.module.snmp.parser
 		public virtual void updateVariables()
 		{
 			//sort by group  number and update variables
+			Group[] groups = groupList.Values.Cast<Group>().OrderBy(group => group.getGroupOrder()).ToArray();
 			for (int i = 0; i < groupList.Count; i++)
 			{
-				//Retrieve group, after being sorted, in key order.
-				Group g = (Group) groupList.GetByIndex(i);
-				// Groups are taken by index in sorted key order. Each receives this manager so it
+				//Retrieve group, after being sorted, in group number order.
+				Group g = groups[i];
+				// Groups are taken by index in group number order. Each receives this manager so it
 				// can read other groups' variables while updating.
 				g.updateVariables(snmpConfig, this);
 			}

@@ -2,6 +2,7 @@ using System;
 
 using System.Text;
 using System.Collections;
+using System.Text.RegularExpressions;
 using dradaria.agent.framework;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
@@ -129,7 +130,7 @@ namespace dradaria.agent.module.snmp.parser
                         }
 
                         String replacementValue = (String)evaluationResults["replacementValue"];
-                        recipe = recipe.Replace(recipeVariable, replacementValue);
+                        recipe = Regex.Replace(recipe, "(?<![^ ])" + Regex.Escape(recipeVariable) + "(?![^ ])", m => replacementValue);
                     }
                 }
 
@@ -311,11 +312,11 @@ namespace dradaria.agent.module.snmp.parser
             String type = var.getType();
             if (type.StartsWith("UINT") || type.StartsWith("INT") || type.StartsWith("COUNTER32") || type.StartsWith("TIMETICKS"))
             {
-                UInt64 uCurrentValue = UInt64.Parse(var.getCurrentValue());
-                UInt64 uPreviousValue = UInt64.Parse(var.getPreviousValue());
+                Int64 uCurrentValue = Int64.Parse(var.getCurrentValue());
+                Int64 uPreviousValue = Int64.Parse(var.getPreviousValue());
                 if (uCurrentValue >= uPreviousValue)
                 {
-                    UInt64 uresult = uCurrentValue - uPreviousValue;
+                    Int64 uresult = uCurrentValue - uPreviousValue;
                     result.Add("replacementValue", uresult.ToString());
                 }
                 else
@@ -331,7 +332,7 @@ namespace dradaria.agent.module.snmp.parser
                     }
                     else
                     {
-                        ulong uresult = var.getUnitMaxSize() - uPreviousValue + uCurrentValue;
+                        ulong uresult = var.getUnitMaxSize() - (ulong)uPreviousValue + (ulong)uCurrentValue;
                         if (Logger.IsDebugEnabled)
                         {
                             Logger.Debug("SNMP CounterWrap: uCurrentValue: " + uCurrentValue + " uPreviousValue:" + uPreviousValue + " Result:" + uresult);
