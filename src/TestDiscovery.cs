@@ -117,7 +117,6 @@ namespace dradaria.agent.module.snmp
                 T_Data[] tDataArr = null;
                 foreach (FileInfo file in sortedList)
                 {
-                    currCount++;
                     if (tDataArr == null)
                     {
                         tDataArr = new T_Data[TASK_ARRAY_SIZE];
@@ -132,6 +131,7 @@ namespace dradaria.agent.module.snmp
                         reader = new FileStream(file.FullName, FileMode.Open);
                         T_Data data = (T_Data) ser.Deserialize(reader);
                         tDataArr[arrayIdx++] = data;
+                        currCount++;
                         if (currCount == TASK_ARRAY_SIZE)
                         {
                             tDataArr = null;
@@ -181,12 +181,12 @@ namespace dradaria.agent.module.snmp
         public void deserialize(String fileName)
         {
             XmlSerializer ser = new XmlSerializer(typeof(T_Data));
-            FileStream reader = new FileStream(fileName, FileMode.Open);
-            T_Data tdata = (T_Data)ser.Deserialize(reader);
+            using (FileStream reader = new FileStream(fileName, FileMode.Open))
+            {
+                T_Data tdata = (T_Data)ser.Deserialize(reader);
+            }
 
             if(Logger.IsDebugEnabled) Logger.Debug("Done deserializing");
-
-            reader.Close();
         }
 
         private T_Data makeTdata(int idx)
