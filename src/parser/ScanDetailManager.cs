@@ -273,8 +273,8 @@ namespace dradaria.agent.module.snmp.parser
                     }
                     else
                     {
-                        UInt64 uCurrentValue = UInt64.Parse(oldValue);
-                        UInt64 uPreviousValue = UInt64.Parse(prevValue);
+                        Decimal uCurrentValue = Decimal.Parse(oldValue, System.Globalization.NumberStyles.Integer);
+                        Decimal uPreviousValue = Decimal.Parse(prevValue, System.Globalization.NumberStyles.Integer);
                         String value = null;
                         if (uCurrentValue > uPreviousValue)
                         {
