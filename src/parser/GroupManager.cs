@@ -147,7 +147,7 @@ namespace dradaria.agent.module.snmp.parser
 		{
 			//sort by group  number and update variables
 			Group[] groups = groupList.Values.Cast<Group>().OrderBy(group => group.getGroupOrder()).ToArray();
-			for (int i = 0; i < groupList.Count; i++)
+			for (int i = 0; i < groups.Length; i++)
 			{
 				//Retrieve group, after being sorted, in group number order.
 				Group g = groups[i];
