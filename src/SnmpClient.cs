@@ -304,7 +304,7 @@ namespace dradaria.agent.module.snmp
 					int iterator = 0;
 					
 					Hashtable oidToVarKeyHash = new Hashtable(oidToKeyHash.Count);
-					String[] targetIdxSplits = (null != targetIndex) ? targetIndex.Split(char.Parse(".")) : null;
+					String[] targetIdxSplits = (null != targetIndex) ? targetIndex.Split('.') : null;
 					foreach (String snmpOID in oidToKeyHash.Keys) {
 						Oid snmpOIDWithTargetIndex = null;
 						if (null != targetIndex) {
@@ -337,9 +337,8 @@ namespace dradaria.agent.module.snmp
 
 							SnmpVariable snmpVar = (SnmpVariable)(snmpVarList[varKey]);
 							
-							Vb snmpOIDValueBinding = responseVarBinding;
-							String snmpOIDValue = convertValueToString(snmpOIDValueBinding, false);
-							snmpVar.setType(snmpOIDValueBinding.Value.SmiSyntax + "");
+							String snmpOIDValue = convertValueToString(responseVarBinding, false);
+							snmpVar.setType(responseVarBinding.Value.SmiSyntax + "");
 							snmpVar.updatePreviousValue();
 							snmpVar.setCurrentValue(snmpOIDValue);
 							
@@ -383,8 +382,7 @@ namespace dradaria.agent.module.snmp
 	    	    				SnmpVariable snmpVar = (SnmpVariable)(snmpVarList[varKey]);
 	    	    				variableName = snmpVar.getName();
     				
-    					if (Logger.IsDebugEnabled) { Logger.Debug("SNMP GET " + variableName + ", OID: " + (String)snmpOIDWithTargetIndex); }
-    		    				Vb snmpOIDValueBinding = new Vb(snmpOIDWithTargetIndex);
+    					if (Logger.IsDebugEnabled) { Logger.Debug("SNMP GET " + variableName + ", OID: " + snmpOIDWithTargetIndex); }
     		    				Pdu pduGetRequest = new Pdu(PduType.GET, snmpOIDWithTargetIndex);
 				
     						Pdu pduGetResponse = snmpEngine.Invoke(pduGetRequest, snmpTarget);
@@ -425,7 +423,6 @@ namespace dradaria.agent.module.snmp
 	        	CTarget snmpTarget = new CTarget(udpDeviceAddress, version, readCommunity, writeCommunity, numOfRetries, timeout);
 
 	        	Oid snmpOID = new Oid(oidStr);
-	        	Vb snmpOIDValueBinding = new Vb(snmpOID);
 	        	Pdu pduGetRequest = new Pdu(PduType.GET, snmpOID);
 
 	        	Pdu pduGetResponse = snmpEngine.Invoke(pduGetRequest, snmpTarget);
@@ -474,10 +471,10 @@ namespace dradaria.agent.module.snmp
 					
 					if(smiType == SmiSyntax.SMI_SYNTAX_TIMETICKS) {
 						TimeTicks timeTicks = (TimeTicks)responseVar.Value;
-						result = ((SnmpUInt32)timeTicks).Value.ToString();
+						result = timeTicks.Value.ToString();
 					} else if(smiType == SmiSyntax.SMI_SYNTAX_COUNTER32) {
 						Counter32 counter32Snmp = (Counter32)responseVar.Value;
-						result = ((SnmpUInt32)counter32Snmp).Value.ToString();
+						result = counter32Snmp.Value.ToString();
 					} else if(smiType == SmiSyntax.SMI_SYNTAX_COUNTER64) {
 						Counter64 counter64Snmp = (Counter64)responseVar.Value;
 						result = counter64Snmp.Value.ToString();

@@ -229,11 +229,6 @@ namespace Org.Snmp.Snmp_pp
 		{
 			return string.Join(".", Arcs);
 		}
-
-		public static explicit operator string(Oid oid)
-		{
-			return oid.ToString();
-		}
 	}
 
 	/// <summary>A variable binding: an OID and its value.</summary>
