@@ -260,10 +260,7 @@ namespace dradaria.agent.module.snmp.parser
         public bool checkTargetValueIsNumeric(String sValue){
             bool isNumeric = false;
             
-              String[] vals = null;
-            
-            
-            vals = sValue.Split(char.Parse("."));
+            String[] vals = sValue.Split('.');
 
             if(!String.IsNullOrEmpty(sValue)){
               foreach (String val in vals) {

@@ -88,7 +88,7 @@ namespace dradaria.agent.module.snmp.parser
             String error = null;
 
             T_Data taskData = new T_Data();
-            taskData.TaskID = new Nullable<int>(int.Parse(taskId));
+            taskData.TaskID = int.Parse(taskId);
             taskData.LocalScanTime = Utility.GetCurrentTimeString();
             T_Cooked[] cookedArr = new T_Cooked[scanDetailHash.Count];
             int counter = 0;
