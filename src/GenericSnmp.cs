@@ -16,8 +16,6 @@ namespace dradaria.agent.module.snmp
 	using Keys = dradaria.agent.framework.util.Keys;
 	using NLocalMsg = dradaria.agent.framework.util.NLocalMsg;
 	using Utility = dradaria.agent.framework.util.Utility;
-	using LogHandler = log4net.ILog;
-	using LogicalThreadContext = log4net.LogicalThreadContext;
 	using LogManager = log4net.LogManager;
 
 
@@ -324,7 +322,6 @@ namespace dradaria.agent.module.snmp
 		{
 			DTOResponse scanResult = null;
 			string last_error = "";
-			Utility.GetCurrentTimeString();
 			string process_error_code = "";
 			if (Logger.IsDebugEnabled)
 			{
@@ -417,7 +414,7 @@ namespace dradaria.agent.module.snmp
 				if (string.IsNullOrEmpty(last_error))
 				{
 					//returnCode = 100 if no error
-					last_error = "100";
+					last_error = CustomSnmpError.PREVIOUS_ERROR_NORMAL;
 				}
 				T_Data[] scanResultContent = scanResult.GetData();
 				string errorMessage = scanResultContent[0].ErrorMessage;
@@ -432,7 +429,6 @@ namespace dradaria.agent.module.snmp
 						last_error = "202";
 					}
 				}
-				scanResultContent = null;
 				if (Logger.IsDebugEnabled)
 				{
 					Logger.DebugFormat("TaskID : {0} Currentprocess_error_code: {1}", currentTaskID, last_error);
