@@ -15,8 +15,6 @@ namespace dradaria.agent.module.snmp
 	using NLocalMsg = dradaria.agent.framework.util.NLocalMsg;
 	using RPNCalculation = dradaria.agent.framework.util.RPNCalculation;
 	using Utility = dradaria.agent.framework.util.Utility;
-	using LogHandler = log4net.ILog;
-	using LogicalThreadContext = log4net.LogicalThreadContext;
 	using LogManager = log4net.LogManager;
 
 	/// <summary>

@@ -16,8 +16,6 @@ namespace dradaria.agent.module.snmp.parser
 	using InvalidParameterException = dradaria.agent.framework.exception.InvalidParameterException;
 	using NLocalMsg = dradaria.agent.framework.util.NLocalMsg;
 
-	using LogHandler = log4net.ILog;
-	using LogicalThreadContext = log4net.LogicalThreadContext;
 	using LogManager = log4net.LogManager;
 
 
